@@ -12,7 +12,6 @@ using Dazzle;
 using Dazzle.BaseClassLibrary.Utility;
 using Dazzle.Model;
 using System.Collections.Concurrent;
-using CefSharp.Handler;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 
