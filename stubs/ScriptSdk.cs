@@ -3,6 +3,8 @@
 // name as the script does.
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Dazzle.Browsers;
 using Newtonsoft.Json.Linq;
@@ -12,6 +14,8 @@ namespace AuthmanLite.ScriptSdk
     public class AuthmanLiteScript
     {
         private readonly CtxWebBrowser view;
+        /// <summary>The token of each login, by the reference URI it was made for.</summary>
+        private readonly ConcurrentDictionary<string, string> logins = new ConcurrentDictionary<string, string>();
 
         public AuthmanLiteScript(CtxWebBrowser mainView)
         {
@@ -19,6 +23,14 @@ namespace AuthmanLite.ScriptSdk
             Define("AMLInit", args => InitParams = args[0]);
             Define("setStoreConfiguration", args => StoreConfiguration = args[0]);
             Define("authStart", args => _ = Request(args, "SetResponse"));
+            Define("SendReceiveWithToken", args => _ = Request(args, "SetResponseWithToken"));
+            Define("isLoggedOnToAMLService", args => Native("SetLoggedOnState", args[0], logins.ContainsKey(args[1]) ? "true" : "false"));
+            Define("clearStorage", args =>
+            {
+                logins.Clear();
+                Native("SetLoggedOffComplete", args[0]);
+            });
+            Define("ctxs_exit_webview", args => LogOn(args[0], args[1]));
         }
 
         /// <summary>The names of the functions called, in the order they were called.</summary>
@@ -46,9 +58,20 @@ namespace AuthmanLite.ScriptSdk
             return view.CallBound("ctxsNative", method, args);
         }
 
+        /// <summary>A state context that carries a code logs referenceUri on, with the code as its token.</summary>
+        private void LogOn(string stateContext, string referenceUri)
+        {
+            Match code = Regex.Match(stateContext ?? "", "[?&]code=([^&#]*)");
+            if (code.Success && referenceUri != null)
+            {
+                logins[referenceUri] = Uri.UnescapeDataString(code.Groups[1].Value);
+            }
+        }
+
         /// <summary>
         /// args: requestParams ({url, method}), body, headers (a JSON object or empty), id. Fetches
         /// through ctxsNative.fetch and answers with the body, or with the error of a failed fetch.
+        /// The answer with a token carries that of the login whose reference URI the URL starts with.
         /// </summary>
         private async Task Request(string[] args, string answer)
         {
@@ -56,6 +79,11 @@ namespace AuthmanLite.ScriptSdk
             try
             {
                 JObject requestParams = JObject.Parse(args[0]);
+                if (answer == "SetResponseWithToken")
+                {
+                    string url = (string)requestParams["url"] ?? "";
+                    reply["token"] = logins.FirstOrDefault(login => url.StartsWith(login.Key)).Value;
+                }
                 var input = new JObject
                 {
                     ["url"] = requestParams["url"],
