@@ -628,9 +628,7 @@ namespace AuthmanLite
             try
             {
                 TraceKind javaScriptTraceKind = TraceKind.Info;
-                // When TryParse fails, it resets the out value to the enum default rather than
-                // keeping Info.
-                Enum.TryParse<TraceKind>(traceKind, out javaScriptTraceKind);
+                if (!Enum.TryParse<TraceKind>(traceKind, out javaScriptTraceKind)) javaScriptTraceKind = TraceKind.Info;
                 Tracer.AMLJS.Trace(javaScriptTraceKind, message);
             }
             catch (Exception ex)
@@ -752,9 +750,7 @@ namespace AuthmanLite
             }
             catch (Exception ex)
             {
-                // The message is a plain string, not an interpolated one, so the braces appear
-                // literally and the script name is not logged.
-                Tracer.Web.Error(ex, "Error calling web script Script Name: {name}");
+                Tracer.Web.Error(ex, $"Error calling web script Script Name: {name}");
             }
         }
     }

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
 using Dazzle.Model;
+using Microsoft.AspNetCore.DataProtection;
 using Newtonsoft.Json.Linq;
 
 namespace Dazzle
@@ -179,22 +180,29 @@ namespace Dazzle.BaseClassLibrary.Utility
 {
     public static class UrlHandler
     {
+        /// <summary>The URL without its query and fragment, which may carry tokens.</summary>
         public static string GetUrlForLogs(string url)
         {
-            return url;
+            return url?.Split('?', '#')[0];
         }
     }
 
+    /// <summary>
+    /// ASP.NET Core Data Protection with the store URL as the purpose: only the store URL that
+    /// encrypted a token decrypts it. Decrypting with another throws a CryptographicException.
+    /// </summary>
     public static class EncryptionDecryptionHelper
     {
+        private static readonly IDataProtectionProvider provider = DataProtectionProvider.Create("AuthmanLite");
+
         public static string Encrypt(string storeConfigUrl, string token)
         {
-            throw new NotImplementedException();
+            return provider.CreateProtector(storeConfigUrl).Protect(token);
         }
 
         public static string Decrypt(string storeConfigUrl, string token)
         {
-            throw new NotImplementedException();
+            return provider.CreateProtector(storeConfigUrl).Unprotect(token);
         }
     }
 }
