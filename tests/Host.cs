@@ -65,7 +65,7 @@ namespace AuthmanLite.Tests
             return port;
         }
 
-        /// <summary>Starts a local HTTP server; the returned task gives its first request.</summary>
+        /// <summary>Starts a local HTTP server at the returned URL; firstRequest gives its first request.</summary>
         public static string Listen(out Task<HttpListenerContext> firstRequest)
         {
             string url = $"http://127.0.0.1:{FreePort()}/";
