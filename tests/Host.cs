@@ -28,7 +28,6 @@ namespace AuthmanLite.Tests
         public static readonly AuthmanLiteScript Script = new AuthmanLiteScript(MainView);
         public static readonly AuthmanLiteController Controller;
         public static readonly string[] CallsBeforeReady;
-        public static readonly string InitParamsBeforeReady;
         public static bool ReadyRaised;
 
         static Host()
@@ -42,7 +41,6 @@ namespace AuthmanLite.Tests
             Controller.AuthmanLiteReadyEvent += (sender, e) => ReadyRaised = true;
             Controller.SetStoreConfiguration("queued");
             CallsBeforeReady = Script.Calls.ToArray();
-            InitParamsBeforeReady = Script.InitParams;
             Script.Ready();
         }
 

@@ -18,7 +18,7 @@ namespace AuthmanLite.Tests
             Assert.IsType<AuthmanliteLoginBridge>(LoginView.BoundObjects["external"]);
             Assert.Equal(Visibility.Visible, Window.ElementVisibility[LoginView]);
             Assert.Equal(Grids.l2StateContext, Window.ElementGrids[LoginView]);
-            Assert.Null(InitParamsBeforeReady);
+            Assert.DoesNotContain("AMLInit", CallsBeforeReady);
             var init = JObject.Parse(Script.InitParams);
             Assert.Equal("3600", (string)init["primaryTokenLifeTime"]);
             Assert.Equal("86400", (string)init["secondaryTokenLifeTime"]);
