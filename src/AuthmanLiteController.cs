@@ -316,7 +316,7 @@ namespace AuthmanLite
             string requestId = GenerateRequestId();
             // The context is registered before the script is invoked, so even an immediate reply
             // finds its id.
-            requestMap.TryAdd(requestId, requestContext);
+            AddRequest(requestId, requestContext);
             Tracer.AML.Trace(TraceKind.Info, "SendReceive id : " + requestId);
             amlMainBridge.SendReceive(requestParamsString, body, headers, requestId);
             requestContext.WaitForResponse();
@@ -337,7 +337,7 @@ namespace AuthmanLite
             IAMLRequestContext requestContext = reqContext ?? new AMLRequestContext(false);
 
             string requestId = GenerateRequestId();
-            requestMap.TryAdd(requestId, requestContext);
+            AddRequest(requestId, requestContext);
             Tracer.AML.Trace(TraceKind.Info, "SendReceiveAsync id : " + requestId);
             amlMainBridge.SendReceive(requestParamsString, body, headers, requestId);
             var ret = await requestContext.WaitForResponseCompletion();
@@ -353,7 +353,7 @@ namespace AuthmanLite
             IAMLRequestContext requestContext = reqContext ?? new AMLRequestContext(true);
 
             string requestId = GenerateRequestId();
-            requestMap.TryAdd(requestId, requestContext);
+            AddRequest(requestId, requestContext);
             Tracer.AML.Trace(TraceKind.Info, "SendReceiveWithToken id : " + requestId);
             amlMainBridge.SendReceiveWithToken(requestParamsString, body, headers, requestId);
             requestContext.WaitForResponse();
@@ -364,6 +364,20 @@ namespace AuthmanLite
         private string GenerateRequestId()
         {
             return Guid.NewGuid().ToString();
+        }
+
+        /// <summary>
+        /// CleanExit may run its abort loop between a request's shutdown check and this add, so the
+        /// flag is read again once the context is in the map. TryRemove in SetResponse keeps the
+        /// request to one answer, whichever side aborts it.
+        /// </summary>
+        private void AddRequest(string requestId, IAMLRequestContext requestContext)
+        {
+            requestMap.TryAdd(requestId, requestContext);
+            if (IsShuttingDown)
+            {
+                SetResponse(requestId, new AMLResponse() { ErrorCode = AMLErrors.AuthmanliteErrorCodes.AML_REQUEST_ABORTED.ToString() });
+            }
         }
 
         /// <summary>
@@ -464,7 +478,7 @@ namespace AuthmanLite
                 Tracer.AML.Trace(TraceKind.Info, "Invoking clearStorage AML");
                 var requestId = GenerateRequestId();
                 IAMLRequestContext requestContext = reqContext ?? new AMLRequestContext(true);
-                requestMap.TryAdd(requestId, requestContext);
+                AddRequest(requestId, requestContext);
                 amlMainBridge.ClearStorage(requestId);
                 requestContext.WaitForResponse();
                 DeleteCookies();
@@ -477,9 +491,9 @@ namespace AuthmanLite
 
 
         /// <summary>
-        /// The flag is set first so no new request gets registered during the abort loop. Every
-        /// pending waiter is then released with the aborted code. Requests sent by
-        /// SetStoreConfiguration never enter the map, so they are not affected.
+        /// The flag is set first, so a request registered during or after the abort loop is aborted
+        /// by AddRequest. Every pending waiter is then released with the aborted code. Requests
+        /// sent by SetStoreConfiguration never enter the map, so they are not affected.
         /// </summary>
         public void CleanExit()
         {
@@ -510,7 +524,7 @@ namespace AuthmanLite
             }
             IAMLRequestContext requestContext = reqContext ?? new AMLRequestContext(true);
             string requestId = GenerateRequestId();
-            requestMap.TryAdd(requestId, requestContext);
+            AddRequest(requestId, requestContext);
             amlMainBridge.IsLoggedOnToAuthService(tokenServiceUrl, requestId);
             requestContext.WaitForResponse();
             Tracer.AML.Trace(TraceKind.Info, string.Format("IsLoggedOnToAuthService id : {0}, logged on to store: {1} with status: {2}", requestId, tokenServiceUrl, requestContext.LoggedOnState));
