@@ -535,8 +535,11 @@ namespace AuthmanLite
         public void AuthmanLiteReady()
         {
             Tracer.AML.Trace("Authmanlite SDK is initialized with storage");
-            IsAuthmanLiteReady = true;
-            AuthmanLiteReadyEvent?.Invoke(this, EventArgs.Empty);
+            lock (this)
+            {
+                IsAuthmanLiteReady = true;
+                AuthmanLiteReadyEvent?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         /// <summary>
@@ -740,20 +743,24 @@ namespace AuthmanLite
         /// <summary>
         /// Calls made before the ready signal are queued as event handlers and run in subscription
         /// order. They stay subscribed after they fire, so if ready is raised again, every queued
-        /// call is sent again.
+        /// call is sent again. The check and the subscription hold the same lock as
+        /// AuthmanLiteReady, so a call cannot subscribe after the event has been raised.
         /// </summary>
         private void SendtoAuthmanLite(string name, params string[] args)
         {
-            if (parent.IsAuthmanLiteReady)
+            lock (parent)
             {
-                InvokeScriptOnAML(name, args);
-            }
-            else
-            {
-                parent.AuthmanLiteReadyEvent += (object sender1, EventArgs e1) =>
+                if (parent.IsAuthmanLiteReady)
                 {
                     InvokeScriptOnAML(name, args);
-                };
+                }
+                else
+                {
+                    parent.AuthmanLiteReadyEvent += (object sender1, EventArgs e1) =>
+                    {
+                        InvokeScriptOnAML(name, args);
+                    };
+                }
             }
         }
         private void InvokeScriptOnAML(string name, params string[] args)
