@@ -320,8 +320,7 @@ namespace AuthmanLite
             Tracer.AML.Trace(TraceKind.Info, "SendReceive id : " + requestId);
             amlMainBridge.SendReceive(requestParamsString, body, headers, requestId);
             requestContext.WaitForResponse();
-            var fetchResponse = requestContext.Response;
-            return fetchResponse;
+            return requestContext.Response;
         }
 
         /// <summary>
@@ -340,8 +339,7 @@ namespace AuthmanLite
             AddRequest(requestId, requestContext);
             Tracer.AML.Trace(TraceKind.Info, "SendReceiveAsync id : " + requestId);
             amlMainBridge.SendReceive(requestParamsString, body, headers, requestId);
-            var ret = await requestContext.WaitForResponseCompletion();
-            return ret;
+            return await requestContext.WaitForResponseCompletion();
         }
 
         public IAMLResponse SendReceiveWithToken(string requestParamsString, string body, string headers, IAMLRequestContext reqContext = null)
@@ -357,8 +355,7 @@ namespace AuthmanLite
             Tracer.AML.Trace(TraceKind.Info, "SendReceiveWithToken id : " + requestId);
             amlMainBridge.SendReceiveWithToken(requestParamsString, body, headers, requestId);
             requestContext.WaitForResponse();
-            var fetchResponse = requestContext.Response;
-            return fetchResponse;
+            return requestContext.Response;
         }
 
         private string GenerateRequestId()
@@ -609,7 +606,7 @@ namespace AuthmanLite
         public async Task<string> fetch(string inputJSON)
         {
             var fetchResponse = await HTTPFetch.Fetch(inputJSON);
-            return JsonConvert.SerializeObject((object)fetchResponse);
+            return JsonConvert.SerializeObject(fetchResponse);
         }
 
         public void openChildTab(string url, string refUri, string webViewType = "", string cookies = "")
