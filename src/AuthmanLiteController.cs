@@ -619,15 +619,15 @@ namespace AuthmanLite
             string id = string.Empty;
             // If parsing fails, id stays empty and the response is dropped by the map lookup, so
             // the waiter is never released.
-            AMLResponse AMLResponse = ParseResponseFromAML(amlResponseReceived, out id, false);
-            parent.SetResponse(id, AMLResponse);
+            AMLResponse amlResponse = ParseResponseFromAML(amlResponseReceived, out id, false);
+            parent.SetResponse(id, amlResponse);
         }
 
         public void SetResponseWithToken(string amlResponseReceived)
         {
             string id = string.Empty;
-            AMLResponse AMLResponse = ParseResponseFromAML(amlResponseReceived, out id,true);
-            parent.SetResponse(id, AMLResponse);
+            AMLResponse amlResponse = ParseResponseFromAML(amlResponseReceived, out id,true);
+            parent.SetResponse(id, amlResponse);
         }
 
 
@@ -708,7 +708,7 @@ namespace AuthmanLite
 
         private static AMLResponse ParseResponseFromAML(string amlResponseReceived, out string id, bool includeToken)
         {
-            AMLResponse AMLResponse = new AMLResponse();
+            AMLResponse amlResponse = new AMLResponse();
             id = string.Empty;
 
             try
@@ -717,25 +717,25 @@ namespace AuthmanLite
                 // A missing "id" or "URLResponse" throws inside the try. A missing "token" does
                 // the same when includeToken is true. Any of these ends parsing early.
                 id = response["id"].ToString();
-                AMLResponse.Response = response["URLResponse"].ToString();
+                amlResponse.Response = response["URLResponse"].ToString();
                 if (includeToken)
                 {
-                    AMLResponse.Token = response["token"].ToString();
+                    amlResponse.Token = response["token"].ToString();
                 }
                 if (response["errorCode"] != null)
                 {
-                    AMLResponse.ErrorCode = response["errorCode"].ToString();
+                    amlResponse.ErrorCode = response["errorCode"].ToString();
                 }
                 if (response["errorMessage"] != null)
                 {
-                    AMLResponse.ErrorMsg = response["errorMessage"].ToString();
+                    amlResponse.ErrorMsg = response["errorMessage"].ToString();
                 }
             }
             catch (Exception ex)
             {
                 Tracer.AML.Trace("Exception occurred while parsing the JSON from AML: " + ex.ToString() + " ");
             }
-            return AMLResponse;
+            return amlResponse;
         }
         /// <summary>
         /// Calls made before the ready signal are queued as event handlers and run in subscription
@@ -753,7 +753,7 @@ namespace AuthmanLite
                 }
                 else
                 {
-                    parent.AuthmanLiteReadyEvent += (object sender1, EventArgs e1) =>
+                    parent.AuthmanLiteReadyEvent += (object sender, EventArgs e) =>
                     {
                         InvokeScriptOnAML(name, args);
                     };
