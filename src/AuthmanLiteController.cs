@@ -50,7 +50,7 @@ namespace AuthmanLite
         private System.Threading.ManualResetEventSlim ev;
         public IAMLResponse Response { get; set; }
         public string Token { get; set; }
-        public System.Threading.Tasks.TaskCompletionSource<IAMLResponse> responseCompletion { get; private set; }
+        public TaskCompletionSource<IAMLResponse> responseCompletion { get; private set; }
         public bool LoggedOnState { get; set; }
 
         public AMLRequestContext(bool blocking)
@@ -61,7 +61,7 @@ namespace AuthmanLite
             }
             else
             {
-                responseCompletion = new System.Threading.Tasks.TaskCompletionSource<IAMLResponse>();
+                responseCompletion = new TaskCompletionSource<IAMLResponse>();
             }
         }
 
@@ -163,12 +163,9 @@ namespace AuthmanLite
     {
         private static IAuthmanliteMainBridge amlMainBridge;
         private static AuthmanliteLoginBridge amlLoginBridge;
-        public static Dazzle.Browsers.ICTXBrowserFactory browserFactory;
+        public static ICTXBrowserFactory browserFactory;
         private IHostIndexControls hostIndexControl;
         public static bool isTestInstance;
-        static AuthmanLiteController()
-        {
-        }
 
         public ICtxWebBrowser AuthmanliteMainView { get; set; }
 
