@@ -383,12 +383,12 @@ namespace AuthmanLite
             if(!args.IsLoading)
             {
                 
-                Dispatcher.Invoke(new Action(() => {
+                Dispatcher.Invoke(() => {
                     hostIndexControl.WindowVisibilityState = new WindowVisibilityState { IsVisible = true, IsOnScreen = true };
                     hostIndexControl.BringGridToFront(Grids.l2StateContext);
                     Tracer.AML.Trace(DateTime.UtcNow.ToString("HH:mm:ss:fff") + ": LoginDialog_Ready");
                     IsAMLWindowOpen = true;
-                }));
+                });
             }
         }
 
